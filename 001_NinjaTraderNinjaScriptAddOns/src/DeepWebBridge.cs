@@ -234,10 +234,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             running = true;
 
             HookAccountEvents();
-            writer = new Thread(WriterLoop) { IsBackground = true, Name = "DeepWebBridgeWriter" };
-            writer.Start();
             EnsureOrderWorker();
             EnsureHistoryWorker();
+            writer = new Thread(WriterLoop) { IsBackground = true, Name = "DeepWebBridgeWriter" };
+            writer.Start();
             subscriber = new Thread(SubscriptionLoop) { IsBackground = true, Name = "DeepWebBridgeSubscriber" };
             subscriber.Start();
             Log("bridge starting, version " + Version + ", target " + Host + ":" + Port);
