@@ -517,8 +517,8 @@ internal static class FenmeroCore
     private static void LinkDown()
     {
         Interlocked.Increment(ref _connGen);
-        _linkUp = false;
         CloseSocket();
+        _linkUp = false;
     }
 
     private static void CloseSocket()

@@ -108,6 +108,7 @@ namespace ATAS.Strategies.Chart
         internal void RaiseOrderChanged(Order order) => OnOrderChanged(order);
         internal void RaiseNewMyTrade(MyTrade trade) => OnNewMyTrade(trade);
         internal void RaisePositionChanged(Position position) => OnPositionChanged(position);
+        internal void RaiseOrderRegisterFailed(Order order, string message) => OnOrderRegisterFailed(order, message);
 
         private List<MarketDataArg> LoadedTrades()
         {

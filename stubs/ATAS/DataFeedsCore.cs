@@ -1,5 +1,6 @@
 // Stand-in for the ATAS API (ATAS.DataFeedsCore): orders, securities, portfolios, positions and a
-// trading manager that works orders in memory. Market orders fill at once at the last trade price.
+// trading manager that works orders in memory. Market orders fill at once at the last trade price;
+// a disconnected portfolio refuses new orders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -107,6 +108,12 @@ public class TradingManager(Portfolio portfolio)
 
     public void OpenOrder(Order order, bool a, bool b, bool c)
     {
+        if (Portfolio.ConnectionState == ConnectionState.Disconnected)
+        {
+            order.State = OrderStates.Failed;
+            Chart.RaiseOrderRegisterFailed(order, "portfolio not connected");
+            return;
+        }
         long id = Interlocked.Increment(ref _lastId);
         order.Id = "O" + id;
         order.ExtId = id;

@@ -15,20 +15,43 @@ public sealed class Peer : IDisposable
 {
     private readonly TcpListener _listener;
     private readonly List<JsonElement> _frames = new();
-    private TcpClient _client;
-    private int _mark;
+    private volatile TcpClient _client;
+    private int _mark, _connections, _accepted;
 
     public Peer(int port) => _listener = new TcpListener(IPAddress.Loopback, port);
 
-    public void Listen() => _listener.Start();
+    /// <summary>Listens and, like the app, takes every connection; the newest one is the link.</summary>
+    public void Listen()
+    {
+        _listener.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true) Read(_listener.AcceptTcpClient());
+            }
+            catch (SocketException) { }
+            catch (ObjectDisposedException) { }
+        }) { IsBackground = true }.Start();
+    }
 
-    /// <summary>Waits for the add-on to connect and reads its frames from then on.</summary>
+    /// <summary>Waits for the add-on's next connection.</summary>
     public void Accept()
     {
-        var accept = _listener.AcceptTcpClientAsync();
-        Assert.True(accept.Wait(15000), "the add-on did not connect");
-        _client = accept.Result;
-        var reader = new StreamReader(_client.GetStream(), Encoding.UTF8);
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (Volatile.Read(ref _connections) == _accepted)
+        {
+            Assert.True(DateTime.UtcNow < deadline, "the add-on did not connect");
+            Thread.Sleep(20);
+        }
+        _accepted = _connections;
+    }
+
+    private void Read(TcpClient client)
+    {
+        _client = client;
+        Interlocked.Increment(ref _connections);
+        var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
         new Thread(() =>
         {
             try
@@ -40,6 +63,9 @@ public sealed class Peer : IDisposable
             catch (ObjectDisposedException) { }
         }) { IsBackground = true }.Start();
     }
+
+    /// <summary>Closes the link from the app's side.</summary>
+    public void Drop() => _client.Close();
 
     public void Send(string json)
     {
