@@ -89,6 +89,11 @@ public class BrimeRoTests(AtasLink link) : IDisposable
         byPrefix.NewTrade(Trade(DateTime.UtcNow, 21001m, 1m));
         link.Peer.Wait("trade", f => S(f, "symbol") == "NQM7");
         Assert.DoesNotContain(link.Peer.Since(), f => S(f, "symbol") == "NQU7");
+
+        // Stopping deregisters the chart, so its root is free for the next one.
+        byPrefix.Stop();
+        Open("NQZ9");
+        link.Peer.Wait("instrument", f => S(f, "symbol") == "NQZ9");
     }
 
     [Fact]
