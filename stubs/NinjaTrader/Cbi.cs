@@ -92,7 +92,7 @@ namespace NinjaTrader.Cbi
         }
 
         // The last live trade price, else the last trade of the history.
-        public double LastPrice()
+        internal double LastPrice()
         {
             if (MarketData.Last > 0)
             {

@@ -51,7 +51,7 @@ namespace NinjaTrader.Data
         public event EventHandler<MarketDataEventArgs> Update;
 
         // The price of the last live trade.
-        public double Last { get; private set; }
+        internal double Last { get; private set; }
 
         // Host side: a level 1 event of this instrument.
         public void Raise(MarketDataType type, double price, long volume, DateTime time)
