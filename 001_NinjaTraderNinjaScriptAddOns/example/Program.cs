@@ -56,14 +56,34 @@ namespace DeepWebBridgeExample
             bridge.SetState(State.SetDefaults);
             bridge.SetState(State.Active);
 
+            Dictionary<string, List<double>> ladders = new Dictionary<string, List<double>>();
             for (int n = 0; n < rows.Count && !stop.WaitOne(200); n++)
             {
                 MarketDataEventArgs e = Event(rows[n]);
                 string kind = rows[n][2].Trim();
                 if (kind == "dbid" || kind == "dask")
                 {
+                    // The host keeps each side's ladder, best price first: a new price is added
+                    // at its position, a known one updated there, volume 0 removes it.
+                    string side = rows[n][1].Trim() + kind;
+                    if (!ladders.ContainsKey(side))
+                    {
+                        ladders[side] = new List<double>();
+                    }
+                    List<double> ladder = ladders[side];
+                    int position = ladder.IndexOf(e.Price);
+                    Operation operation = e.Volume == 0 ? Operation.Remove : position >= 0 ? Operation.Update : Operation.Add;
+                    if (position < 0)
+                    {
+                        position = ladder.FindAll(p => kind == "dbid" ? p > e.Price : p < e.Price).Count;
+                        ladder.Insert(position, e.Price);
+                    }
+                    if (operation == Operation.Remove)
+                    {
+                        ladder.RemoveAt(position);
+                    }
                     e.Instrument.MarketDepth.Raise(kind == "dbid" ? MarketDataType.Bid : MarketDataType.Ask,
-                        e.Volume == 0 ? Operation.Remove : Operation.Update, e.Price, e.Volume, e.Time);
+                        operation, position, e.Price, e.Volume, e.Time);
                 }
                 else
                 {

@@ -1216,13 +1216,20 @@ namespace NinjaTrader.NinjaScript.AddOns
                         askBook[symbol] = new SortedDictionary<double, long>();
                     }
                     SortedDictionary<double, long> book = e.MarketDataType == MarketDataType.Bid ? bidBook[symbol] : askBook[symbol];
-                    // Any non-Remove operation, Add or Update, overwrites the size at that price.
+                    // Any non-Remove operation, Add or Update, overwrites the size at that price. An
+                    // Update replaces the level at its position first, whose price may have moved;
+                    // bids are stored ascending, so their positions count from the end.
                     if (e.Operation == Operation.Remove)
                     {
                         book.Remove(e.Price);
                     }
                     else
                     {
+                        if (e.Operation == Operation.Update && e.Position < book.Count)
+                        {
+                            List<double> prices = new List<double>(book.Keys);
+                            book.Remove(prices[e.MarketDataType == MarketDataType.Bid ? prices.Count - 1 - e.Position : e.Position]);
+                        }
                         book[e.Price] = e.Volume;
                     }
                     lastDepthTime[symbol] = e.Time;
@@ -4290,6 +4297,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // been up, which invalidates backfills in flight.
                 CloseSocket();
                 TcpClient candidate = new TcpClient();
+                // Held before connecting, so a failed connect's CloseSocket closes it.
+                client = candidate;
                 candidate.Connect(Host, Port);
                 candidate.NoDelay = true;
                 if (!running)
@@ -4298,7 +4307,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                     return false;
                 }
                 NetworkStream candidateStream = candidate.GetStream();
-                client = candidate;
                 stream = candidateStream;
 
                 List<Instrument> known = new List<Instrument>();

@@ -34,6 +34,7 @@ namespace NinjaTrader.Data
         public Instrument Instrument { get; set; }
         public MarketDataType MarketDataType { get; set; }
         public Operation Operation { get; set; }
+        public int Position { get; set; }
         public double Price { get; set; }
         public long Volume { get; set; }
         public DateTime Time { get; set; }
@@ -79,13 +80,13 @@ namespace NinjaTrader.Data
 
         public event EventHandler<MarketDepthEventArgs> Update;
 
-        // Host side: one depth level of this instrument.
-        public void Raise(MarketDataType type, Operation operation, double price, long volume, DateTime time)
+        // Host side: one depth level of this instrument at its position, best price first.
+        public void Raise(MarketDataType type, Operation operation, int position, double price, long volume, DateTime time)
         {
             EventHandler<MarketDepthEventArgs> handler = Update;
             if (handler != null)
             {
-                handler(this, new MarketDepthEventArgs { Instrument = instrument, MarketDataType = type, Operation = operation, Price = price, Volume = volume, Time = time });
+                handler(this, new MarketDepthEventArgs { Instrument = instrument, MarketDataType = type, Operation = operation, Position = position, Price = price, Volume = volume, Time = time });
             }
         }
     }

@@ -112,12 +112,17 @@ public class DeepWebBridgeTests
         Assert.Equal("B", S(host.Peer.Wait("trade", f => N(f, "p") == 21501), "side"));
         Assert.Equal("S", S(host.Peer.Wait("trade", f => N(f, "p") == 21500.25), "side"));
 
-        nq.MarketDepth.Raise(MarketDataType.Bid, Operation.Add, 21499.75, 4, now);
-        nq.MarketDepth.Raise(MarketDataType.Bid, Operation.Add, 21500, 5, now);
+        nq.MarketDepth.Raise(MarketDataType.Bid, Operation.Add, 0, 21499.75, 4, now);
+        nq.MarketDepth.Raise(MarketDataType.Bid, Operation.Add, 0, 21500, 5, now);
         Thread.Sleep(200);
-        nq.MarketDepth.Raise(MarketDataType.Ask, Operation.Add, 21500.25, 3, now);
+        nq.MarketDepth.Raise(MarketDataType.Ask, Operation.Add, 0, 21500.25, 3, now);
         var depth = host.Peer.Wait("depth", f => f.GetProperty("asks").GetArrayLength() == 1);
         Assert.Equal("[[21500,5]]", depth.GetProperty("bids").GetRawText());
+        // An Update that moves the best ask to a new price replaces the old level.
+        Thread.Sleep(200);
+        host.Peer.Mark();
+        nq.MarketDepth.Raise(MarketDataType.Ask, Operation.Update, 0, 21500.5, 2, now);
+        Assert.Equal("[[21500.5,2]]", host.Peer.Wait("depth").GetProperty("asks").GetRawText());
     }
 
     [Fact]
