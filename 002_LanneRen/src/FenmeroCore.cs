@@ -468,8 +468,9 @@ internal static class FenmeroCore
         try
         {
             var c = new TcpClient { NoDelay = true, SendTimeout = 5000 };
-            c.Connect("127.0.0.1", _port);
+            // Held before connecting, so a failed connect's CloseSocket closes it.
             _client = c;
+            c.Connect("127.0.0.1", _port);
             var s = c.GetStream();
             s.WriteTimeout = 5000;
             _stream = s;
