@@ -1,13 +1,3 @@
-using System.Net.Sockets;
-using ATAS.DataFeedsCore;
-using System.Text.Json;
-using ATAS.Strategies;
-using ATAS.Strategies.Chart;
-using ATAS.Indicators;
-using Color    = System.Drawing.Color;
-using Settings = Utils.Common.Settings;
-using System.Collections.Concurrent;
-
 namespace LanneRen
 {
     internal static class FenmeroLog

@@ -1,5 +1,5 @@
-// Stand-in for the ATAS API (ATAS.Strategies.Chart.ChartStrategy and Utils.Common): the chart the
-// host program opens, with its candles, trades, best bid and ask, depth book and trading manager.
+// Stand-in for the ATAS API (ATAS.Strategies.Chart.ChartStrategy): the chart the host program
+// opens, with its candles, trades, best bid and ask, depth book and trading manager.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -145,9 +145,4 @@ namespace ATAS.Strategies.Chart
             }
         }
     }
-}
-
-namespace Utils.Common
-{
-    public class Settings { }
 }
