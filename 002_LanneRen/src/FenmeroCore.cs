@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
+using ATAS.DataFeedsCore;
 
 namespace LanneRen;
 
@@ -255,27 +256,27 @@ internal static class FenmeroCore
         }));
     }
 
-    internal static void SendOrder(string account, ATAS.DataFeedsCore.Order order, string reference,
+    internal static void SendOrder(string account, Order order, string reference,
                                    string symbol, bool snap, string? forcedState = null, string? msg = null)
     {
         string st;
         if (forcedState != null) st = forcedState;
         else if (order.Canceled) st = "Cancelled";
-        else if (order.State == ATAS.DataFeedsCore.OrderStates.Active) st = "Working";
-        else if (order.State == ATAS.DataFeedsCore.OrderStates.Done) st = order.Unfilled <= 0m ? "Filled" : "Cancelled";
-        else if (order.State == ATAS.DataFeedsCore.OrderStates.Failed) st = "Rejected";
-        else if (order.State == ATAS.DataFeedsCore.OrderStates.None) st = "Submitted";
+        else if (order.State == OrderStates.Active) st = "Working";
+        else if (order.State == OrderStates.Done) st = order.Unfilled <= 0m ? "Filled" : "Cancelled";
+        else if (order.State == OrderStates.Failed) st = "Rejected";
+        else if (order.State == OrderStates.None) st = "Submitted";
         else st = "Working";
 
-        var ot = order.Type == ATAS.DataFeedsCore.OrderTypes.Market ? "market"
-               : order.Type == ATAS.DataFeedsCore.OrderTypes.Limit ? "limit"
-               : order.Type == ATAS.DataFeedsCore.OrderTypes.Stop ? "stop"
-               : order.Type == ATAS.DataFeedsCore.OrderTypes.StopLimit ? "stoplimit"
+        var ot = order.Type == OrderTypes.Market ? "market"
+               : order.Type == OrderTypes.Limit ? "limit"
+               : order.Type == OrderTypes.Stop ? "stop"
+               : order.Type == OrderTypes.StopLimit ? "stoplimit"
                : order.Type.ToString().ToLowerInvariant();
-        var tif = order.TimeInForce == ATAS.DataFeedsCore.TimeInForce.Day ? "day"
-                : order.TimeInForce == ATAS.DataFeedsCore.TimeInForce.GTC ? "gtc"
-                : order.TimeInForce == ATAS.DataFeedsCore.TimeInForce.Ioc ? "ioc"
-                : order.TimeInForce == ATAS.DataFeedsCore.TimeInForce.Fok ? "fok"
+        var tif = order.TimeInForce == TimeInForce.Day ? "day"
+                : order.TimeInForce == TimeInForce.GTC ? "gtc"
+                : order.TimeInForce == TimeInForce.Ioc ? "ioc"
+                : order.TimeInForce == TimeInForce.Fok ? "fok"
                 : order.TimeInForce.ToString().ToLowerInvariant();
         // Filled is derived as the original size minus the remaining size. For example,
         // QuantityToFill 5 and Unfilled 2 gives qty 5 and filled 3. It is clamped at 0 in case
@@ -288,7 +289,7 @@ internal static class FenmeroCore
         {
             ["type"] = "order", ["account"] = account, ["id"] = order.Id ?? "",
             ["ref"] = reference ?? "", ["symbol"] = symbol,
-            ["action"] = order.Direction == ATAS.DataFeedsCore.OrderDirections.Sell ? "sell" : "buy",
+            ["action"] = order.Direction == OrderDirections.Sell ? "sell" : "buy",
             ["otype"] = ot, ["qty"] = qty, ["filled"] = filled,
             ["limit"] = order.Price, ["stop"] = order.TriggerPrice,
             ["tif"] = tif, ["state"] = st, ["oco"] = order.OCOGroup ?? "",
@@ -296,13 +297,13 @@ internal static class FenmeroCore
         }));
     }
 
-    internal static void SendExec(string account, ATAS.DataFeedsCore.MyTrade t, string symbol)
+    internal static void SendExec(string account, MyTrade t, string symbol)
     {
         EnqueueControl(Line(new Dictionary<string, object?>
         {
             ["type"] = "exec", ["account"] = account, ["id"] = t.Id ?? "",
             ["orderId"] = t.OrderId ?? "", ["symbol"] = symbol,
-            ["action"] = t.OrderDirection == ATAS.DataFeedsCore.OrderDirections.Sell ? "sell" : "buy",
+            ["action"] = t.OrderDirection == OrderDirections.Sell ? "sell" : "buy",
             ["qty"] = (long)t.Volume, ["price"] = t.Price, ["commission"] = t.Commission.GetValueOrDefault(),
             ["ts"] = ToUtcMs(t.Time),
         }));
@@ -339,7 +340,7 @@ internal static class FenmeroCore
             syms.Add(new Dictionary<string, object?>
             {
                 ["s"] = i.BrokerSymbol,
-                ["hist"] = i.HistTickOk != false ? 1 : 0,
+                ["hist"] = i.HistTickOk ? 1 : 0,
                 ["depth"] = 1,
                 ["trades"] = Interlocked.Read(ref i.TradeCount),
             });
@@ -664,13 +665,11 @@ internal static class FenmeroCore
             {
                 // Auftragskommandos laufen auf einem eigenen Worker-Thread, damit der
                 // Reader-Loop nie blockiert; die Reihenfolge bleibt dabei erhalten.
-                var copy = line;
-                if (!_orderQueue.TryAdd(() => HandleOrderCommand(copy)))
+                if (!_orderQueue.TryAdd(() => HandleOrderCommand(line)))
                 {
-                    var drop = GetStr(root, "ref");
                     // Ein verworfenes `accounts` erzeugt keine Ablehnung beim Trader.
                     if (cmd != "accounts")
-                        SendRouted(drop, false, "", "addon order queue full, command dropped", 0);
+                        SendRouted(GetStr(root, "ref"), false, "", "addon order queue full, command dropped", 0);
                 }
                 return;
             }
