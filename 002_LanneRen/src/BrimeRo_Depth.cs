@@ -73,8 +73,7 @@ public partial class BrimeRo
     /// <summary>Provider-Snapshot aus MarketDepthsChanged, Grenze 150 ms.</summary>
     internal void SendDepthSnapshot()
     {
-        IMarketDepthInfoProvider prov = MarketDepthInfo;
-        IEnumerable<MarketDataArg> depths = prov?.GetMarketDepthSnapshot();
+        IEnumerable<MarketDataArg> depths = MarketDepthInfo?.GetMarketDepthSnapshot();
         if (depths == null) return;
         int n = FenmeroCore.DepthLevels;
         var bids = new List<object[]>();

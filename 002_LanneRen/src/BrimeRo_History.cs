@@ -132,8 +132,8 @@ public partial class BrimeRo
         try
         {
             IChart chart = ChartInfo;
-            string ct = (chart != null ? chart.ChartType : null) ?? ChartType ?? "";
-            string tf = (chart != null ? chart.TimeFrame : null) ?? TimeFrame ?? "";
+            string ct = chart?.ChartType ?? ChartType ?? "";
+            string tf = chart?.TimeFrame ?? TimeFrame ?? "";
             ct = ct.Trim().ToLowerInvariant();
             tf = tf.Trim().ToLowerInvariant();
             // An empty chart type is accepted; a nonempty one must look like a time or minute
@@ -205,8 +205,8 @@ public partial class BrimeRo
             if (c == null) continue;
             DateTime tUtc = FenmeroCore.ToUtc(c.Time);
             if (tUtc < cutoffUtc) continue;
-            candles.Add(new object[] { (new DateTimeOffset(tUtc)).ToUnixTimeMilliseconds(),
-                                       c.Open, c.High, c.Low, c.Close, (decimal)c.Volume });
+            candles.Add(new object[] { new DateTimeOffset(tUtc).ToUnixTimeMilliseconds(),
+                                       c.Open, c.High, c.Low, c.Close, c.Volume });
         }
         return candles;
     }

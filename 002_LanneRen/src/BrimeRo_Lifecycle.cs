@@ -47,7 +47,7 @@ public partial class BrimeRo
     {
         return (Security != null && !string.IsNullOrEmpty(Security.Instrument))
             ? Security.Instrument
-            : ((InstrumentInfo != null ? InstrumentInfo.Instrument : null) ?? "");
+            : (InstrumentInfo?.Instrument ?? "");
     }
 
     private string ResolveRoot()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ATAS.DataFeedsCore;
@@ -22,11 +23,11 @@ public partial class BrimeRo
         catch { return price; }
     }
 
-    internal System.Collections.Generic.Dictionary<string, object> InstrumentMeta()
+    internal Dictionary<string, object> InstrumentMeta()
     {
         Security sec = Security;
         IInstrumentInfo info = InstrumentInfo;
-        decimal tick = ((sec != null && sec.TickSize > 0m) ? sec.TickSize : (info != null ? info.TickSize : 0m));
+        decimal tick = (sec != null && sec.TickSize > 0m) ? sec.TickSize : (info != null ? info.TickSize : 0m);
         // Point value is the value per tick divided by the tick size. For example, a tick cost of
         // 0.5 with a tick size of 0.25 gives 2 per point.
         decimal pv = (sec != null && tick > 0m) ? sec.TickCost / tick : 0m;
@@ -35,7 +36,7 @@ public partial class BrimeRo
         if (sec != null && sec.Expiration > new DateTime(1971, 1, 1))
             exp = sec.Expiration.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-        return new System.Collections.Generic.Dictionary<string, object>
+        return new Dictionary<string, object>
         {
             {"type","instrument"}, {"symbol",BrokerSymbol}, {"root",MappedRoot},
             {"tickSize",tick}, {"pointValue",pv},
