@@ -2316,8 +2316,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                             try { row.Avg = position.AveragePrice; } catch (Exception) { }
                             try
                             {
-                                // Double.MinValue is passed as the price, as the shown code does,
-                                // for unrealized P&L in currency.
+                                // Double.MinValue is passed as the price for unrealized P&L in
+                                // currency.
                                 row.Unrealized = position.GetUnrealizedProfitLoss(PerformanceUnit.Currency, Double.MinValue);
                             }
                             catch (Exception) { }
